@@ -160,7 +160,7 @@ namespace VallaVel
 				var psi = new ProcessStartInfo
 				{
 					FileName = importer,
-					ArgumentList = { rdcFilePath, Path.Combine(exportFolder, "sample_"), disableString },
+					Arguments = $"\"{rdcFilePath}\" \"{Path.Combine(exportFolder, "sample_")}\" {disableString}",
 					UseShellExecute        = false,
 					CreateNoWindow         = true,
 					RedirectStandardOutput = true,

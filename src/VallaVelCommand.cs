@@ -83,7 +83,7 @@ namespace VallaVel
 				var psi = new ProcessStartInfo
 				{
 					FileName = mainExe,
-					ArgumentList = { "--imports", importFolder },
+					Arguments = $"--imports \"{importFolder}\"",
 					WorkingDirectory = mainDir,
 					UseShellExecute = false,
 					CreateNoWindow = true
