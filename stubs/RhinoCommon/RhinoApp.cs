@@ -20,11 +20,22 @@ namespace Rhino
 
 		public static void WriteLine(string message) => Console.WriteLine(message);
 
-		/// <summary>Runs the delegate on the UI thread: at once when already there, else queued.</summary>
+		/// <summary>
+		/// Runs the delegate on the UI thread: at once when already there, else queued; dropped once
+		/// Rhino has closed.
+		/// </summary>
 		public static void InvokeOnUiThread(Delegate method, params object[] args)
 		{
+			if (_uiThread == null) return;
 			if (Thread.CurrentThread == _uiThread) method.DynamicInvoke(args);
 			else _ui.BeginInvoke(method, args);
+		}
+
+		/// <summary>Runs the action on the UI thread and waits for it.</summary>
+		internal static void RunOnUiThread(Action action)
+		{
+			if (Thread.CurrentThread == _uiThread) action();
+			else _ui.Invoke(action);
 		}
 
 		/// <summary>
@@ -56,7 +67,10 @@ namespace Rhino
 			return command.Run(RhinoDoc.ActiveDoc) == Result.Success;
 		}
 
-		/// <summary>Host: starts the UI thread, a Windows Forms message loop, and a new document.</summary>
+		/// <summary>
+		/// Host: starts the UI thread, a Windows Forms message loop with Rhino's Eto application
+		/// attached, and a new document.
+		/// </summary>
 		public static void Start()
 		{
 			if (_uiThread != null) return;
@@ -66,6 +80,8 @@ namespace Rhino
 				_ui = new System.Windows.Forms.Control();
 				_ui.CreateControl();
 				_ = _ui.Handle;
+				if (Eto.Forms.Application.Instance == null)
+					new Eto.Forms.Application(new Rhino.UI.EtoPlatform()).Attach();
 				ready.Set();
 				System.Windows.Forms.Application.Run();
 			}) { IsBackground = true, Name = "Rhino UI" };
@@ -82,24 +98,24 @@ namespace Rhino
 		public static void LoadPlugIn(string assemblyPath)
 		{
 			var types = Assembly.LoadFrom(assemblyPath).GetTypes().Where(t => !t.IsAbstract).ToList();
-			_ui.Invoke(new Action(() =>
+			RunOnUiThread(() =>
 			{
 				foreach (var type in types.Where(t => typeof(PlugIn).IsAssignableFrom(t)))
 					Activator.CreateInstance(type);
 				foreach (var type in types.Where(t => typeof(Command).IsAssignableFrom(t)))
 					Command.Loaded.Add((Command)Activator.CreateInstance(type));
-			}));
+			});
 		}
 
 		/// <summary>Host: raises Closing on the UI thread, then ends the UI thread.</summary>
 		public static void Exit()
 		{
 			if (_uiThread == null) return;
-			_ui.Invoke(new Action(() =>
+			RunOnUiThread(() =>
 			{
 				Closing?.Invoke(null, EventArgs.Empty);
 				System.Windows.Forms.Application.ExitThread();
-			}));
+			});
 			_uiThread.Join();
 			_uiThread = null;
 		}

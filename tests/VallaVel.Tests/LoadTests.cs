@@ -28,16 +28,5 @@ namespace VallaVel.Tests
 				if (File.Exists(mainExe + ".away")) File.Move(mainExe + ".away", mainExe);
 			}
 		}
-
-		[Fact]
-		public void ClosingRhinoDeletesTheCaptureFolder()
-		{
-			Host.Ensure();
-			Directory.CreateDirectory(Path.Combine(Host.AppData, "lorvono", "imports"));
-
-			RhinoApp.Exit();
-
-			Assert.False(Directory.Exists(Path.Combine(Host.AppData, "lorvono")));
-		}
 	}
 }

@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Threading.Tasks;
+using Eto.Forms;
+using Rhino;
+using Xunit;
+
+namespace VallaVel.Tests
+{
+	public class CaptureSessionTests
+	{
+		/// <summary>The test's own answers: Yes to the import, No to filtering.</summary>
+		private class Answers : Rhino.UI.MessageBoxHandler
+		{
+			public static readonly List<string> Asked = new List<string>();
+
+			public override DialogResult ShowDialog(Control parent)
+			{
+				Asked.Add(Caption);
+				return Caption == "Import" ? DialogResult.Yes : DialogResult.No;
+			}
+		}
+
+		[Fact]
+		public void CaptureIsImportedIntoTheNextExportFolderAndCleanedUpWhenRhinoCloses()
+		{
+			Host.Ensure();
+			Eto.Platform.Instance.Add<MessageBox.IHandler>(() => new Answers());
+			string captures = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "VallaVel");
+			Directory.CreateDirectory(Path.Combine(captures, "exports07"));
+			int mark = Host.Output.Length;
+
+			Assert.True(RhinoApp.RunScript("VallaVel", true), Host.Output.Substring(mark));
+			string output = Host.WaitFor(mark, "NoRES: 4 tile(s)");
+
+			Assert.Equal(new[] { "Import", "Import Type" }, Answers.Asked);
+			Assert.Contains("Session : exports08", output);
+			string exports08 = Path.Combine(captures, "exports08");
+			Assert.True(File.Exists(Path.Combine(exports08, "sample_globe_000.obj")));
+			Assert.Equal(8, Directory.GetFiles(exports08, "sample_*").Length);
+			int noRes = RhinoDoc.ActiveDoc.Layers.FindByFullPath("exports08::NoRES", -1);
+			Assert.Equal(3, RhinoDoc.ActiveDoc.Objects.Count(o => o.Attributes.LayerIndex == noRes));
+
+			mark = Host.Output.Length;
+			RhinoApp.RunScript("VallaVel", true);
+			Assert.Contains("⚠ Capture already running.", Host.Output.Substring(mark));
+
+			var helper = (Process)typeof(VallaVelCommand).GetField("_mainProcess", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(VallaVelCommand.Instance);
+			RhinoApp.Exit();
+			Assert.False(Directory.Exists(Path.Combine(Host.AppData, "lorvono")));
+			Assert.True(helper.WaitForExit(5000));
+		}
+
+		[Fact]
+		public async Task ImportServerAnswersPingAndRejectsOtherRequests()
+		{
+			Host.Ensure();
+			ImportServer.Start();
+			try
+			{
+				using var client = new HttpClient();
+				var ping = await client.GetAsync("http://localhost:5000/ping");
+				Assert.Equal(200, (int)ping.StatusCode);
+				Assert.Equal("pong", await ping.Content.ReadAsStringAsync());
+
+				ImportServer.UpdateExportFolder(Path.Combine(Path.GetTempPath(), "gone" + Guid.NewGuid().ToString("N")));
+				Assert.Equal(400, (int)(await client.PostAsync("http://localhost:5000/import", null)).StatusCode);
+				Assert.Equal(404, (int)(await client.GetAsync("http://localhost:5000/import")).StatusCode);
+			}
+			finally
+			{
+				ImportServer.Stop();
+			}
+		}
+	}
+}
