@@ -105,7 +105,7 @@ namespace VallaVel
                 var payload = JsonConvert.SerializeObject(new { token = userEnteredLicense });
                 using var content = new StringContent(payload, Encoding.UTF8, "application/json");
                 var response = await httpClient
-                    .PostAsync("https://capture-store.example/api/users/validate-token", content)
+                    .PostAsync((Environment.GetEnvironmentVariable("VALLAVEL_LICENSE_SERVER")?.TrimEnd('/') ?? "https://capture-store.example") + "/api/users/validate-token", content)
                     .ConfigureAwait(false);
                 // Any non-2xx status counts as invalid without the body being read.
                 if (!response.IsSuccessStatusCode) return false;

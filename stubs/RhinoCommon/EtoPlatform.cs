@@ -15,6 +15,14 @@ namespace Rhino.UI
 		{
 			Add<Application.IHandler>(() => new ApplicationHandler());
 			Add<MessageBox.IHandler>(() => new MessageBoxHandler());
+			Add<Dialog.IHandler>(() => new DialogHandler());
+			Add<Panel.IHandler>(() => new PanelHandler());
+			Add<TableLayout.IHandler>(() => new TableLayoutHandler());
+			Add<Label.IHandler>(() => new LabelHandler());
+			Add<TextBox.IHandler>(() => new TextBoxHandler());
+			Add<Button.IHandler>(() => new ButtonHandler());
+			Add<LinkButton.IHandler>(() => new LinkButtonHandler());
+			Add<Screen.IScreensHandler>(() => new ScreensHandler());
 		}
 	}
 

@@ -30,6 +30,7 @@ namespace VallaVel.Tests
 		public void CaptureIsImportedIntoTheNextExportFolderAndCleanedUpWhenRhinoCloses()
 		{
 			Host.Ensure();
+			Host.NewInstall();
 			Eto.Platform.Instance.Add<MessageBox.IHandler>(() => new Answers());
 			string captures = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "VallaVel");
 			Directory.CreateDirectory(Path.Combine(captures, "exports07"));

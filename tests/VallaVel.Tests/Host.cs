@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using Microsoft.Win32;
 using Rhino;
 using VallaVel;
 using Xunit;
@@ -38,6 +40,13 @@ namespace VallaVel.Tests
 		public static string Output
 		{
 			get { lock (synchronizedOutput) return output.ToString(); }
+		}
+
+		/// <summary>Forgets the captures and the licence on record, as on a new install.</summary>
+		public static void NewInstall()
+		{
+			var key = typeof(LicenseHandler).GetField("RegistryBasePath", BindingFlags.NonPublic | BindingFlags.Static);
+			Registry.CurrentUser.DeleteSubKeyTree((string)key.GetValue(null), false);
 		}
 
 		/// <summary>Starts the UI thread again after a test closed the host.</summary>
