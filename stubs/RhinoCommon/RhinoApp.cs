@@ -1,7 +1,6 @@
 // Stand-in for Rhino (RhinoCommon): not Rhino's code. It holds only the members that the plug-in
 // calls, plus Start, LoadPlugIn and Exit, which do the host's own part.
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;

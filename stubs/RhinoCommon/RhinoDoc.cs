@@ -72,7 +72,7 @@ namespace Rhino.DocObjects.Tables
 		public void Redraw() { }
 	}
 
-	public class LayerTable : IEnumerable<Layer>
+	public class LayerTable
 	{
 		private readonly List<Layer> _layers = new List<Layer>();
 
@@ -92,9 +92,6 @@ namespace Rhino.DocObjects.Tables
 		}
 
 		internal Layer FindId(Guid id) => _layers.FirstOrDefault(l => l.Id == id);
-
-		public IEnumerator<Layer> GetEnumerator() => _layers.GetEnumerator();
-		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
 
 	/// <summary>A deleted material keeps its index, as in Rhino.</summary>
