@@ -80,6 +80,14 @@ namespace Rhino.UI
 		public Font Font { get; set; }
 		public bool UseMnemonic { get; set; }
 		public bool AlwaysShowMnemonic { get; set; }
+
+		// Container, for the panels, tables and the dialog.
+		public Padding Padding
+		{
+			get => new Padding(Control.Padding.Left, Control.Padding.Top, Control.Padding.Right, Control.Padding.Bottom);
+			set => Control.Padding = new WF.Padding(value.Left, value.Top, value.Right, value.Bottom);
+		}
+		public bool RecurseToChildren => true;
 	}
 
 	/// <summary>A panel: one content control, filling it inside its padding.</summary>
@@ -102,22 +110,16 @@ namespace Rhino.UI
 				Control.Controls.Add(native);
 			}
 		}
-		public Padding Padding
-		{
-			get => new Padding(Control.Padding.Left, Control.Padding.Top, Control.Padding.Right, Control.Padding.Bottom);
-			set => Control.Padding = new WF.Padding(value.Left, value.Top, value.Right, value.Bottom);
-		}
-		public virtual Size MinimumSize
+		public Size MinimumSize
 		{
 			get => new Size(Control.MinimumSize.Width, Control.MinimumSize.Height);
 			set => Control.MinimumSize = new SD.Size(value.Width, value.Height);
 		}
-		public virtual Size ClientSize
+		public Size ClientSize
 		{
 			get => new Size(Control.ClientSize.Width, Control.ClientSize.Height);
 			set => Control.ClientSize = new SD.Size(value.Width, value.Height);
 		}
-		public bool RecurseToChildren => true;
 		public override IEnumerable<Control> VisualControls => content == null ? Enumerable.Empty<Control>() : new[] { content };
 	}
 
@@ -193,13 +195,7 @@ namespace Rhino.UI
 		protected override WF.TableLayoutPanel CreateControl() =>
 			new WF.TableLayoutPanel { AutoSize = true, AutoSizeMode = WF.AutoSizeMode.GrowAndShrink };
 		public Size Spacing { get; set; }
-		public Padding Padding
-		{
-			get => new Padding(Control.Padding.Left, Control.Padding.Top, Control.Padding.Right, Control.Padding.Bottom);
-			set => Control.Padding = new WF.Padding(value.Left, value.Top, value.Right, value.Bottom);
-		}
 		public Size ClientSize { get; set; }
-		public bool RecurseToChildren => true;
 
 		public void CreateControl(int columns, int rows)
 		{
