@@ -324,9 +324,10 @@ namespace VallaVel
 		private static void DeleteDuplicates()
 		{
 			// SelDup works on the whole document, so duplicates from earlier imports are deleted
-			// too.
+			// too. The selection is cleared first, so only the duplicates are selected and deleted.
+			RhinoDoc.ActiveDoc?.Objects.UnselectAll();
 			RhinoApp.RunScript("_SelDup", false);
-			var selected = RhinoDoc.ActiveDoc?.Objects.GetSelectedObjects(false, false);
+			var selected = RhinoDoc.ActiveDoc?.Objects.GetSelectedObjects(false, false)?.ToList();
 			if (selected == null || !selected.Any()) return;
 
 			foreach (var obj in selected)

@@ -55,6 +55,8 @@ namespace Rhino
 				else if (parts[0] == "usemtl")
 					Materials.Add(new Material { Name = parts[1] });
 			}
+			// As in Rhino, the import leaves its objects, and only them, selected.
+			Objects.UnselectAll();
 			Objects.Add(mesh);
 			return true;
 		}
@@ -125,7 +127,7 @@ namespace Rhino.DocObjects.Tables
 
 		internal void Add(Mesh mesh)
 		{
-			var obj = new RhinoObject(_doc, mesh);
+			var obj = new RhinoObject(_doc, mesh) { IsSelected = true };
 			_objects.Add(obj);
 			RhinoDoc.OnAddRhinoObject(obj);
 		}
@@ -134,6 +136,8 @@ namespace Rhino.DocObjects.Tables
 
 		public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) =>
 			_objects.Where(o => o.IsSelected).ToList();
+
+		public void UnselectAll() => _objects.ForEach(o => o.IsSelected = false);
 
 		public bool Delete(ObjRef objref, bool quiet) => _objects.RemoveAll(o => o.Id == objref.ObjectId) > 0;
 

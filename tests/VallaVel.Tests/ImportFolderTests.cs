@@ -23,12 +23,14 @@ namespace VallaVel.Tests
 			File.WriteAllText(Path.Combine(folder, "RES0__000.obj"), "usemtl objmat0\nv 1 2 3\nv 2 2 3\nv 1 3 4\nf 1 2 3\n");
 			File.WriteAllText(Path.Combine(folder, "RES1__000.obj"), "usemtl objmat1\n" + mesh);
 			File.WriteAllText(Path.Combine(folder, "RES1__001.obj"), mesh);
+			// The last tile, which the import leaves selected, is no duplicate.
+			File.WriteAllText(Path.Combine(folder, "RES2__000.obj"), "v 0 0 1\nv 1 0 1\nv 0 1 1\nf 1 2 3\n");
 			File.WriteAllBytes(Path.Combine(folder, "RES0__000.png"), new byte[] { 0x89, 0x50, 0x4E, 0x47 });
 			File.WriteAllBytes(Path.Combine(folder, "RES1__000.png"), new byte[] { 0x89, 0x50, 0x4E, 0x47 });
 
 			int mark = Host.Output.Length;
 			ImportOnUiThread(folder);
-			string output = Host.WaitFor(mark, "RES1: 2 tile(s)");
+			string output = Host.WaitFor(mark, "RES2: 1 tile(s)");
 
 			Assert.Contains("✅ Import complete.", output);
 			Assert.Contains("RES0: 1 tile(s)", output);
@@ -39,6 +41,7 @@ namespace VallaVel.Tests
 			Assert.Equal(Color.FromArgb(220, 50, 50).ToArgb(), doc.Layers[res0].Color.ToArgb());
 			Assert.Equal(Color.FromArgb(220, 140, 50).ToArgb(), doc.Layers[res1].Color.ToArgb());
 			Assert.True(doc.Layers.FindByFullPath(name + "::NoRES", -1) >= 0);
+			Assert.Single(doc.Objects, o => o.Attributes.LayerIndex == doc.Layers.FindByFullPath(name + "::RES2", -1));
 
 			var tiles = doc.Objects.Where(o => o.Attributes.LayerIndex == res0 || o.Attributes.LayerIndex == res1).ToList();
 			Assert.Equal(2, tiles.Count);
