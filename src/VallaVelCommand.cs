@@ -187,7 +187,12 @@ namespace VallaVel
 			if (!File.Exists(path)) return;
 
 			var lastWrite = File.GetLastWriteTime(path);
-			if (_lastProcessed.TryGetValue(path, out var stored) && stored >= lastWrite) return;
+			lock (_lastProcessed)
+			{
+				if (_lastProcessed.TryGetValue(path, out var stored) && stored >= lastWrite) return;
+				// Claims the path until the wait below ends, so events raised meanwhile are dropped.
+				_lastProcessed[path] = DateTime.MaxValue;
+			}
 
 			// The 500 ms wait gives the writer time to finish before the write time is stored and
 			// the import is tried.

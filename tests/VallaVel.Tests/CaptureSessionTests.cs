@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Eto.Forms;
 using Rhino;
@@ -14,24 +15,37 @@ namespace VallaVel.Tests
 {
 	public class CaptureSessionTests
 	{
-		/// <summary>The test's own answers: Yes to the import, No to filtering.</summary>
+		/// <summary>The test's own answers: Import to the import question, No to filtering.</summary>
 		private class Answers : Rhino.UI.MessageBoxHandler
 		{
 			public static readonly List<string> Asked = new List<string>();
+			public static DialogResult Import = DialogResult.Yes;
 
 			public override DialogResult ShowDialog(Control parent)
 			{
 				Asked.Add(Caption);
-				return Caption == "Import" ? DialogResult.Yes : DialogResult.No;
+				return Caption == "Import" ? Import : DialogResult.No;
 			}
+		}
+
+		/// <summary>The capture helper that the command started.</summary>
+		private static Process Helper =>
+			(Process)typeof(VallaVelCommand).GetField("_mainProcess", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(VallaVelCommand.Instance);
+
+		/// <summary>A new install, whose import question the test answers with import.</summary>
+		private static void NewInstallAnswering(DialogResult import)
+		{
+			Host.Ensure();
+			Host.NewInstall();
+			Answers.Asked.Clear();
+			Answers.Import = import;
+			Eto.Platform.Instance.Add<MessageBox.IHandler>(() => new Answers());
 		}
 
 		[Fact]
 		public void CaptureIsImportedIntoTheNextExportFolderAndCleanedUpWhenRhinoCloses()
 		{
-			Host.Ensure();
-			Host.NewInstall();
-			Eto.Platform.Instance.Add<MessageBox.IHandler>(() => new Answers());
+			NewInstallAnswering(DialogResult.Yes);
 			string captures = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "VallaVel");
 			Directory.CreateDirectory(Path.Combine(captures, "exports07"));
 			int mark = Host.Output.Length;
@@ -51,10 +65,26 @@ namespace VallaVel.Tests
 			RhinoApp.RunScript("VallaVel", true);
 			Assert.Contains("⚠ Capture already running.", Host.Output.Substring(mark));
 
-			var helper = (Process)typeof(VallaVelCommand).GetField("_mainProcess", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(VallaVelCommand.Instance);
+			var helper = Helper;
 			RhinoApp.Exit();
 			Assert.False(Directory.Exists(Path.Combine(Host.AppData, "lorvono")));
 			Assert.True(helper.WaitForExit(5000));
+		}
+
+		[Fact]
+		public void NewCaptureIsOfferedOnceThoughTheWatcherReportsItMoreThanOnce()
+		{
+			NewInstallAnswering(DialogResult.No);
+			int mark = Host.Output.Length;
+
+			Assert.True(RhinoApp.RunScript("VallaVel", true), Host.Output.Substring(mark));
+			Host.WaitFor(mark, "❌ Importation cancelled");
+			Thread.Sleep(1000);
+			// The user closes the helper, which ends the session.
+			Helper.Kill();
+			Assert.True(SpinWait.SpinUntil(() => !Directory.Exists(Path.Combine(Host.AppData, "lorvono")), 5000));
+
+			Assert.Equal(new[] { "Import" }, Answers.Asked);
 		}
 
 		[Fact]
