@@ -125,7 +125,7 @@ namespace VallaVel
 
 		/// <summary>
 		/// Stops the server and watcher, deletes the whole lorvono AppData folder including any
-		/// .rdc not yet handled, and lets the command run again.
+		/// .rdc not yet handled, closes the helper, and lets the command run again.
 		/// </summary>
 		private void CleanupAfterCapture()
 		{
@@ -141,6 +141,11 @@ namespace VallaVel
 				);
 
 				if (Directory.Exists(lorvonoTemp)) Directory.Delete(lorvonoTemp, true);
+
+				// The helper is closed if it still runs, as when Rhino closes, and its handle released.
+				if (_mainProcess != null && !_mainProcess.HasExited) _mainProcess.Kill();
+				_mainProcess?.Dispose();
+				_mainProcess = null;
 			}
 			catch { }
 

@@ -65,10 +65,10 @@ namespace VallaVel.Tests
 			RhinoApp.RunScript("VallaVel", true);
 			Assert.Contains("⚠ Capture already running.", Host.Output.Substring(mark));
 
-			var helper = Helper;
+			int helper = Helper.Id;
 			RhinoApp.Exit();
 			Assert.False(Directory.Exists(Path.Combine(Host.AppData, "lorvono")));
-			Assert.True(helper.WaitForExit(5000));
+			Assert.True(SpinWait.SpinUntil(() => Process.GetProcesses().All(p => p.Id != helper), 5000));
 		}
 
 		[Fact]
