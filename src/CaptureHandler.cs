@@ -187,6 +187,9 @@ namespace VallaVel
 				process.Exited += (s, e) =>
 				{
 					importInProgress = false;
+					// Waits for the last output lines before the process and its pipes are released.
+					process.WaitForExit();
+					process.Dispose();
 				};
 
 				process.Start();
@@ -219,9 +222,9 @@ namespace VallaVel
 			{
 				string name = Path.GetFileName(dir);
 
-				// Only nine-character names count, so exports100 and exports7 are ignored; names
-				// are compared case-sensitively.
-				if (name.StartsWith("exports") && name.Length == 9)
+				// Names of nine characters or more count, so exports100 does and exports7 is
+				// ignored; names are compared case-sensitively.
+				if (name.StartsWith("exports") && name.Length >= 9)
 				{
 					string numberPart = name.Substring(7);
 					if (int.TryParse(numberPart, out int number))
