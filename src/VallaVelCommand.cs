@@ -120,7 +120,7 @@ namespace VallaVel
 		private void OnMainProcessExited(object sender, EventArgs e)
 		{
 			// Exited fires on a worker thread; cleanup is passed to the UI thread to run there.
-			RhinoApp.InvokeOnUiThread(new Action(CleanupAfterCapture));
+			RhinoApp.InvokeOnUiThread(CleanupAfterCapture);
 		}
 
 		/// <summary>
@@ -205,7 +205,7 @@ namespace VallaVel
 			{
 				_lastProcessed[path] = File.GetLastWriteTime(path);
 
-				RhinoApp.InvokeOnUiThread(new Action(() =>
+				RhinoApp.InvokeOnUiThread(() =>
 				{
 					try
 					{
@@ -217,7 +217,7 @@ namespace VallaVel
 					{
 						RhinoApp.WriteLine("❌ Error processing capture file.");
 					}
-				}));
+				});
 			});
 		}
 	}
