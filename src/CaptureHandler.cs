@@ -236,8 +236,7 @@ namespace VallaVel
 			}
 
 			// Put Next folder
-			string nextFolder = Path.Combine(rootPath, $"exports{(maxNumber + 1):D2}");
-			return nextFolder;
+			return Path.Combine(rootPath, $"exports{(maxNumber + 1):D2}");
 		}
 
 		/// <summary>
